@@ -1,0 +1,11 @@
+using CoBrAs.Refactorers;
+namespace CoBrAs
+{
+    class Program
+    {
+        public static void Main()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,75 @@
+namespace CoBrAs.Refactorers {
+    using Microsoft.CodeAnalysis;
+    using Microsoft.CodeAnalysis.CSharp;
+    using Microsoft.CodeAnalysis.CSharp.Syntax;
+    using System.Linq;
+
+    public class PropagateNegations : IRefactorer<IfStatementSyntax> {
+
+        private static readonly SyntaxAnnotation propagableNegationAnnotation = new SyntaxAnnotation();
+        private static readonly SyntaxAnnotation simplifiedConditionHA = new SyntaxAnnotation();
+
+        private class PropagableNegationAnnotator : CSharpSyntaxRewriter {
+
+            public override SyntaxNode VisitPrefixUnaryExpression(PrefixUnaryExpressionSyntax node) {
+                ExpressionSyntax operand = node.Operand;
+
+                if (
+                    operand.IsKind(SyntaxKind.LogicalNotExpression) ||
+                    operand.IsKind(SyntaxKind.ParenthesizedExpression) ||
+                    operand.IsKind(SyntaxKind.LogicalAndExpression) || operand.IsKind(SyntaxKind.LogicalOrExpression) ||
+                    operand.IsKind(SyntaxKind.EqualsExpression) || operand.IsKind(SyntaxKind.NotEqualsExpression)
+                ) return node.WithOperand((ExpressionSyntax)Visit(operand)).WithOperatorToken(node.OperatorToken.WithAdditionalAnnotations(propagableNegationAnnotation));
+                else return base.VisitPrefixUnaryExpression(node);
+            }
+
+        }
+
+        public ERefactoringRecommendation GetRecommendation(IfStatementSyntax ifStatement) {
+            SyntaxNode condition = ifStatement.Condition;
+            SyntaxNode annotatedCondition = new PropagableNegationAnnotator().Visit(condition);
+
+            foreach (var t in annotatedCondition.GetAnnotatedNodesAndTokens(propagableNegationAnnotation)) {
+                PrefixUnaryExpressionSyntax parent = (PrefixUnaryExpressionSyntax)t.Parent;
+
+                if (!parent.IsKind(SyntaxKind.IdentifierName) && !parent.IsKind(SyntaxKind.SimpleMemberAccessExpression) && !parent.IsKind(SyntaxKind.InvocationExpression))
+                    return ERefactoringRecommendation.Sidegrade;
+            }
+            return ERefactoringRecommendation.Impossible;
+        }
+
+        public System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement) {
+            System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> list = new System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>() {
+                (ifStatement.Condition.Span, EHighlight.lightBackground)
+            };
+
+            SyntaxNode condition = ifStatement.Condition;
+            SyntaxNode annotatedCondition = new PropagableNegationAnnotator().Visit(condition);
+
+            foreach (var t in annotatedCondition.GetAnnotatedNodesAndTokens(propagableNegationAnnotation)) {
+                list.Add((new Microsoft.CodeAnalysis.Text.TextSpan(ifStatement.Condition.SpanStart + t.Span.Start, t.Span.Length), EHighlight.pairedA));
+            }
+            return list;
+        }
+
+        public SyntaxNode GetRefactoredRoot(IfStatementSyntax ifStatement) {
+            ExpressionSyntax condition = ifStatement.Condition;
+
+            IfStatementSyntax newIfStatement = ifStatement.WithCondition(
+                Helpers.GetWithPropagatedNegations(condition)
+                .WithAdditionalAnnotations(simplifiedConditionHA, Helpers.PossiblySimplifiableConditionAfterRefactorAnnotation)
+            );
+
+            return ifStatement.SyntaxTree.GetRoot().ReplaceNode(ifStatement, newIfStatement).NormalizeWhitespace();
+        }
+
+        public (System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>, System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot) {
+            var pastHighlights = GetHighlights(ifStatement);
+            System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> postHighlights = new System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>() {
+                (annotatedRefactoredRoot.GetAnnotatedNodes(simplifiedConditionHA).First().Span, EHighlight.lightBackground)
+            };
+            return (pastHighlights, postHighlights);
+        }
+
+    }
+}
