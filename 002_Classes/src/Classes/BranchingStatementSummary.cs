@@ -20,10 +20,10 @@ namespace CoBrAs
         public override IfStatementSyntax ActualNode { get; }
         public ElseIfSummary? elseIf;
         public ElseSummary? onlyElse;
-        public IfSummary(IfStatementSyntax ifStatementNode, int textActionableOffset)
+        public IfSummary(IfStatementSyntax node, int absoluteActionableStart)
         {
-            ActualNode = ifStatementNode;
-            this.textActionableOffset = textActionableOffset;
+            ActualNode = node;
+            this.textActionableOffset = absoluteActionableStart;
         }
 
         public override string ToStringNonrecursive() => $"{"if("}{ActualNode.Condition}{")"}";
@@ -50,7 +50,7 @@ namespace CoBrAs
 
     public class ElseIfSummary : IfSummary
     {
-        public ElseIfSummary(IfStatementSyntax ifStatementNode, int textActionableOffset) : base(ifStatementNode, textActionableOffset)
+        public ElseIfSummary(IfStatementSyntax node, int absoluteActionableStart) : base(node, absoluteActionableStart)
         {
 
         }
@@ -91,11 +91,11 @@ namespace CoBrAs
         public string name;
         public string parameters;
 
-        public MethodLikeSummary(SyntaxNode node, int spanStart, int spanEnd, string returnType, string name, string parameters)
+        public MethodLikeSummary(SyntaxNode methodLike, int absoluteStart, int absoluteActionableEnd, string returnType, string name, string parameters)
         {
-            this.node = node;
-            this.spanStart = spanStart;
-            this.spanEnd = spanEnd;
+            this.node = methodLike;
+            this.spanStart = absoluteStart;
+            this.spanEnd = absoluteActionableEnd;
 
             this.returnType = returnType;
             this.name = name;

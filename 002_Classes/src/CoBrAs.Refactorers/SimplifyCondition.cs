@@ -1,4 +1,3 @@
-using CoBrAs.Parsers;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
@@ -7,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static Microsoft.CodeAnalysis.CSharp.SyntaxKind;
-using static CoBrAs.Refactorers.Helpers;
+using static CoBrAs.Helpers;
 
 namespace CoBrAs.Refactorers
 {

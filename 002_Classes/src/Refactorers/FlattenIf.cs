@@ -125,7 +125,7 @@ public class FlattenIf : IRefactorer<IfStatementSyntax>
 			.NormalizeWhitespace();
 	}
 
-	public IEnumerable<(TextSpan Span, EHighlight Highlight)> GetHighlights(IfStatementSyntax ifStatement)
+	public IEnumerable<(TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement)
 	{
 		var nextHighlight = EHighlight.pairedA;
 		var highlights = new List<(TextSpan Span, EHighlight Highlight)>
@@ -160,7 +160,7 @@ public class FlattenIf : IRefactorer<IfStatementSyntax>
 		return highlights;
 	}
 
-	public (IEnumerable<(TextSpan Span, EHighlight Highlight)> declaration, IEnumerable<(TextSpan Span, EHighlight Highlight)> result) GetPairedHighlights(
+	public (IEnumerable<(TextSpan, EHighlight)>, IEnumerable<(TextSpan, EHighlight)>) GetPairedHighlights(
 		IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot)
 	{
 		var declarationHighlights = GetHighlights(ifStatement);

@@ -1,0 +1,11 @@
+namespace CoBrAs.Refactorers
+{
+    public enum ERefactoringRecommendation
+    {
+        Recommended,
+        Sidegrade,
+        Discouraged,
+        Impossible,
+        NoRecommendation,
+    }
+}
