@@ -87,7 +87,7 @@ namespace CoBrAsExtension.Binding
                 root = root.TrackNodes(summary.node);
                 ifSummaries = Helpers.GetIfSummaries(root.GetCurrentNode(summary.node));
                 mainViewModel.MethodSignature = summary.ToString();
-                previewer.Highlight(currentDocumentView, new List<(Microsoft.VisualStudio.Text.Span, EHighlight)>() { (new Microsoft.VisualStudio.Text.Span(summary.spanStart, summary.spanEnd - summary.spanStart), EHighlight.LightBackground)});
+                previewer.Highlight(currentDocumentView, new List<(Microsoft.VisualStudio.Text.Span, EHighlight)>() { (new Microsoft.VisualStudio.Text.Span(summary.spanStart, summary.spanEnd - summary.spanStart), EHighlight.lightBackground)});
             }
             else
             {

@@ -8,12 +8,6 @@ using System.Collections.Generic;
 
 namespace CoBrAsExtension.Higlighting.Raw
 {
-    internal class HighlightWordTag : TextMarkerTag
-    {
-        public HighlightWordTag(string highlightTagName) : base(highlightTagName) { }
-
-    }
-
     /// <summary>
     /// The highlight tagger provides tag spans that contain the highlight tag.
     /// </summary>
@@ -66,37 +60,37 @@ namespace CoBrAsExtension.Higlighting.Raw
                         var intersection = spanToTag.Intersection(span).Value;
                         switch (highlight)
                         {
-                            case EHighlight.LightBackground:
+                            case EHighlight.lightBackground:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsLightBackground)));
                                 break;
-                            case EHighlight.Added:
+                            case EHighlight.added:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsAdded)));
                                 break;
-                            case EHighlight.Deleted:
+                            case EHighlight.deleted:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsDeleted)));
                                 break;
-                            case EHighlight.PairedA:
+                            case EHighlight.pairedA:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedA)));
                                 break;
-                            case EHighlight.PairedB:
+                            case EHighlight.pairedB:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedB)));
                                 break;
-                            case EHighlight.PairedC:
+                            case EHighlight.pairedC:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedC)));
                                 break;
-                            case EHighlight.PairedD:
+                            case EHighlight.pairedD:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedD)));
                                 break;
-                            case EHighlight.PairedE:
+                            case EHighlight.pairedE:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedE)));
                                 break;
-                            case EHighlight.PairedF:
+                            case EHighlight.pairedF:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedF)));
                                 break;
-                            case EHighlight.PairedG:
+                            case EHighlight.pairedG:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedG)));
                                 break;
-                            case EHighlight.PairedH:
+                            case EHighlight.pairedH:
                                 yield return new TagSpan<HighlightWordTag>(intersection, new HighlightWordTag("MarkerFormatDefinition/" + nameof(CoBrAsPairedH)));
                                 break;
                         }

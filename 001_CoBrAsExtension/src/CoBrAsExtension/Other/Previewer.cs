@@ -1,4 +1,3 @@
-using CoBrAs.Binding.Statements;
 using CoBrAs.Refactorers;
 using CoBrAsExtension.Higlighting;
 using Community.VisualStudio.Toolkit;
