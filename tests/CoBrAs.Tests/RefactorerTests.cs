@@ -107,6 +107,20 @@ public class RefactorerTests
     }
 
     [Fact]
+    public void InvertIfOfAnEmptyBodyAddsTheReturn()
+    {
+        var root = InMethod("if (a) { }");
+        var refactorer = new InvertIf();
+
+        var refactored = refactorer.GetRefactoredRoot(If(root));
+        var (_, @new) = refactorer.GetPairedHighlights(If(root), refactored);
+
+        Assert.Equal(Sidegrade, refactorer.GetRecommendation(If(root)));
+        Assert.Equal("{ if (!(a)) { return; } }", Body(refactored));
+        Assert.Equal(["!", "(", ")", "return;"], Marked(refactored, @new, added));
+    }
+
+    [Fact]
     public void CombineElseAndEmbeddedIfMakesAnElseIf()
     {
         var root = InMethod("if (a) { x = 1; } else { if (b) { x = 2; } }");
@@ -130,6 +144,7 @@ public class RefactorerTests
         Assert.Equal(Impossible, new SimplifyCondition().GetRecommendation(If(InMethod("if (a) { x = 1; } else if (!a && N()) { x = 2; }"), 1)));
         var root = InMethod("if (a) { x = 1; } else if (N()) { x = 2; } else if (!a) { x = 3; }");
         Assert.Equal(Impossible, new SimplifyCondition().GetRecommendation(If(root, 2)));
+        Assert.Equal(Impossible, new SimplifyCondition().GetRecommendation(If(InMethod("if (x++ > 0) { a = b; } else if (x++ > 0) { a = c; }"), 1)));
     }
 
     [Fact]
@@ -141,6 +156,8 @@ public class RefactorerTests
         var valued = CSharpSyntaxTree.ParseText("class C { int M(bool a) { if (a) { return 1; } return 2; } }").GetRoot();
         Assert.Equal(Impossible, new InvertIf().GetRecommendation(If(valued)));
         Assert.Equal(Impossible, new ReturnCondition().GetRecommendation(If(InMethod("if (a) { x = 1; } else { x = 2; }"))));
+        Assert.Equal(Impossible, new ReturnCondition().GetRecommendation(If(InMethod("if (a) { return; } else { return; }"))));
+        Assert.Equal(Impossible, new ExtractStart().GetRecommendation(If(InMethod("if (a && b) { x = 1; } else if (a) { x = 2; } else { x = 3; }"))));
         Assert.Equal(Impossible, new PropagateNegations().GetRecommendation(If(InMethod("if (!a) { x = 1; }"))));
         Assert.Equal(Impossible, new CombineElseAndEmbeddedIf().GetRecommendation(If(InMethod("if (a) { x = 1; } else { x = 2; if (b) { x = 3; } }")).Else!));
     }
@@ -155,6 +172,14 @@ public class RefactorerTests
 
         Assert.Equal("{ if (a) { x = 1; } else { { int y = 1; x = y; } int y = 2; x = y; } }", Body(simplified));
         Assert.Equal("{ if (b) { int y = 2; x = y; return; } if (!(a)) { return; } { int y = 1; x = y; } }", Body(inverted));
+    }
+
+    [Fact]
+    public void LiftedBodyOfAnIfThatIsAnotherIfsBodyKeepsItsBlock()
+    {
+        var simplified = new SimplifyCondition().GetRefactoredRoot(If(InMethod("if (a) if (a) { x = 1; x = 2; }"), 1));
+
+        Assert.Equal("{ if (a) { x = 1; x = 2; } }", Body(simplified));
     }
 
     [Fact]

@@ -52,7 +52,7 @@ namespace CoBrAs
             }
 
             IRefactorer<T> chosen = refactorers.FirstOrDefault(refactorer => refactorer.GetType().Name == args[2]);
-            if (chosen == null || GetRecommendation(chosen, branch) == ERefactoringRecommendation.Impossible)
+            if (chosen == null || GetRecommendation(chosen, branch) is ERefactoringRecommendation.Impossible or ERefactoringRecommendation.NoRecommendation)
             {
                 Console.WriteLine($"{args[2]} is not a refactoring of this branch.");
                 return;

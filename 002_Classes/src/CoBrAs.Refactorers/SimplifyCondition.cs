@@ -355,7 +355,7 @@ namespace CoBrAs.Refactorers
             {
                 if (willBeEquivalentIfDoesWill)
                 {
-                    if (ifStatement.Statement.IsKind(Block))
+                    if (ifStatement.Statement.IsKind(Block) && ifStatement.Parent.IsKind(Block))
                     {
                         var possiblyNewRoot = currentRoot.ReplaceNode(
                             ifStatement,

@@ -14,12 +14,12 @@ namespace CoBrAs.Refactorers {
             public override SyntaxNode VisitPrefixUnaryExpression(PrefixUnaryExpressionSyntax node) {
                 ExpressionSyntax operand = node.Operand;
 
-                if (
+                if (node.IsKind(SyntaxKind.LogicalNotExpression) && (
                     operand.IsKind(SyntaxKind.LogicalNotExpression) ||
                     operand.IsKind(SyntaxKind.ParenthesizedExpression) ||
                     operand.IsKind(SyntaxKind.LogicalAndExpression) || operand.IsKind(SyntaxKind.LogicalOrExpression) ||
                     operand.IsKind(SyntaxKind.EqualsExpression) || operand.IsKind(SyntaxKind.NotEqualsExpression)
-                ) return node.WithOperand((ExpressionSyntax)Visit(operand)).WithOperatorToken(node.OperatorToken.WithAdditionalAnnotations(propagableNegationAnnotation));
+                )) return node.WithOperand((ExpressionSyntax)Visit(operand)).WithOperatorToken(node.OperatorToken.WithAdditionalAnnotations(propagableNegationAnnotation));
                 else return base.VisitPrefixUnaryExpression(node);
             }
 
@@ -31,8 +31,11 @@ namespace CoBrAs.Refactorers {
 
             foreach (var t in annotatedCondition.GetAnnotatedNodesAndTokens(propagableNegationAnnotation)) {
                 PrefixUnaryExpressionSyntax parent = (PrefixUnaryExpressionSyntax)t.Parent;
+                ExpressionSyntax operand = parent.Operand;
+                while (operand is ParenthesizedExpressionSyntax parenthesized)
+                    operand = parenthesized.Expression;
 
-                if (!parent.IsKind(SyntaxKind.IdentifierName) && !parent.IsKind(SyntaxKind.SimpleMemberAccessExpression) && !parent.IsKind(SyntaxKind.InvocationExpression))
+                if (!operand.IsKind(SyntaxKind.IdentifierName) && !operand.IsKind(SyntaxKind.SimpleMemberAccessExpression) && !operand.IsKind(SyntaxKind.InvocationExpression))
                     return ERefactoringRecommendation.Sidegrade;
             }
             return ERefactoringRecommendation.Impossible;

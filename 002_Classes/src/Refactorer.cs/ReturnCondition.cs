@@ -25,8 +25,8 @@ namespace CoBrAs.Refactorers {
 
         private (SyntaxNode, SyntaxNode) GetReturnValues((ReturnStatementSyntax, ReturnStatementSyntax) returns) {
             var (ifReturn, elseReturn) = returns;
-            var ifReturnValue = ifReturn.ChildNodes().First();
-            var elseReturnValue = elseReturn.ChildNodes().First();
+            var ifReturnValue = ifReturn.ChildNodes().FirstOrDefault();
+            var elseReturnValue = elseReturn.ChildNodes().FirstOrDefault();
             return (ifReturnValue, elseReturnValue);
         }
 

@@ -65,7 +65,7 @@ namespace CoBrAs.Refactorers
 
             var blockStatementBlock = (BlockSyntax)ifStatement.Parent;
             int numberOfLinesInBlock = Helpers.GetNumberOfLinesBetweenTwoTokens(block.OpenBraceToken, block.CloseBraceToken) - 1;
-            if (block.ChildNodes().Last().IsKind(SyntaxKind.ReturnStatement))
+            if (BlockHasAReturnAtTheEnd(block))
                 numberOfLinesInBlock -= 1;
             int numberOfLinesOutsideBlock = Helpers.GetNumberOfLinesBetweenTwoTokens(block.CloseBraceToken, blockStatementBlock.CloseBraceToken) - 1;
             if (numberOfLinesInBlock != 0 && !ifStatement.Parent.ChildNodes().Last().IsKind(SyntaxKind.ReturnStatement))
@@ -151,7 +151,7 @@ namespace CoBrAs.Refactorers
             }
 
             if (bodyHighlightsAll.ChildNodes().Last().IsKind(SyntaxKind.ReturnStatement) &&
-                !ifStatement.Statement.ChildNodes().Last().IsKind(SyntaxKind.ReturnStatement))
+                !BlockHasAReturnAtTheEnd((BlockSyntax)ifStatement.Statement))
                 newHighlights.Add((bodyHighlightsAll.ChildNodes().Last().Span, EHighlight.added));
 
             var followingHighlight = annotatedRefactoredRoot.GetAnnotatedNodes(followingHA);

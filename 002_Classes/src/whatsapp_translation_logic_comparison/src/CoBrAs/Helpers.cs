@@ -416,6 +416,18 @@ namespace CoBrAs
             {
                 isSideEffectProne = true;
             }
+
+            public override void VisitPrefixUnaryExpression(PrefixUnaryExpressionSyntax node)
+            {
+                isSideEffectProne |= node.IsKind(SyntaxKind.PreIncrementExpression) || node.IsKind(SyntaxKind.PreDecrementExpression);
+                base.VisitPrefixUnaryExpression(node);
+            }
+
+            public override void VisitPostfixUnaryExpression(PostfixUnaryExpressionSyntax node)
+            {
+                isSideEffectProne |= node.IsKind(SyntaxKind.PostIncrementExpression) || node.IsKind(SyntaxKind.PostDecrementExpression);
+                base.VisitPostfixUnaryExpression(node);
+            }
         }
 
         public static bool IsASideEffectProneExpression(ExpressionSyntax expression)

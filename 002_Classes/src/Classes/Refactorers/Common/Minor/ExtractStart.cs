@@ -49,7 +49,7 @@ namespace CoBrAs.Refactorers
                 if (elseIfClause == null || !Helpers.AreSameIfSimplified(GetFirstLazilyEvaluatedAndedExpression(elseIfClause.Condition), firstAndedExpression))
                     return null;
                 if (Helpers.AreSameIfSimplified(elseIfClause.Condition, firstAndedExpression))
-                    return firstAndedExpression;
+                    return Helpers.GetElseOfIf(elseIfClause) == null ? firstAndedExpression : null;
                 elseClause = Helpers.GetElseOfIf(elseIfClause);
                 elseIfClause = Helpers.GetElseIfOfIf(elseIfClause);
             }
