@@ -15,7 +15,7 @@ namespace CoBrAsExtension.Higlighting.Raw
         public CoBrAsLightBackground()
         {
             var brush = new SolidColorBrush(Colors.Gray);
-            this.ForegroundBrush = brush;
+            this.BackgroundBrush = brush;
             this.ZOrder = 5;
         }
     }

@@ -89,8 +89,9 @@ namespace CoBrAsExtension.Other
             {
                 while (true)
                 {
-                    if (previewDocumentView is not null)
-                        Highlight(previewDocumentView, previewHighlights.Select(x => (new Microsoft.VisualStudio.Text.Span(x.Item1.Start, x.Item1.Length), x.Item2)));
+                    await Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
+                    if (previewDocumentView is DocumentView view)
+                        Highlight(view, previewHighlights.Select(x => (new Microsoft.VisualStudio.Text.Span(x.Item1.Start, x.Item1.Length), x.Item2)));
                     await Task.Delay(100);
                 }
             });

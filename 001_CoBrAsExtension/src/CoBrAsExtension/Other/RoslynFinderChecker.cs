@@ -34,13 +34,14 @@ namespace CoBrAsExtension.Other
         public async Task GetSyntaxTreeAndTreeifyIfNoErrorsAsync()
         {
             c_src.Cancel(); c_src = new CancellationTokenSource();
+            CancellationToken c = c_src.Token;
 
             // First completely get the semantic model and then treeify.
             // If there are problems, we'll wait for them to be resolved
             // before treeifying entirely again.
-            if (await CheckDiagnosticsAndFindTreeAsync(c_src.Token))
+            if (await CheckDiagnosticsAndFindTreeAsync(c) && !c.IsCancellationRequested)
                 UpdateTreeView();
-            else if (!c_src.IsCancellationRequested)
+            else if (!c.IsCancellationRequested)
                 bindingTreeifycator.InvalidateWithReasonAndClearPreview("Semantic analysis didn't complete without errors.");
         }
 
