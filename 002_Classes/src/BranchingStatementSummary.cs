@@ -26,7 +26,7 @@ namespace CoBrAs
             this.textActionableOffset = absoluteActionableStart;
         }
 
-        public override string ToStringNonrecursive() => $"{"if("}{ActualNode.Condition}{")"}";
+        public override string ToStringNonrecursive() => $"if({ActualNode.Condition})";
 
         public override string ToString(string linePrefix)
         {
@@ -55,7 +55,7 @@ namespace CoBrAs
 
         }
 
-        public override string ToStringNonrecursive () => $"{"else if("}{ActualNode.Condition}{")"}";
+        public override string ToStringNonrecursive () => $"else if({ActualNode.Condition})";
     }
 
     public class ElseSummary : BranchingStatementSummary<ElseClauseSyntax>

@@ -617,12 +617,8 @@ namespace CoBrAs
 
         public static int GetNumberOfLinesBetweenTwoTokens(SyntaxToken a, SyntaxToken b)
         {
-            SyntaxTree aSyntaxTree = a.SyntaxTree;
-            var aSpan = a.Span;
-            var bSpan = b.Span;
-
-            int firstLine = aSyntaxTree.GetLineSpan(aSpan).StartLinePosition.Line;
-            int secondLine = aSyntaxTree.GetLineSpan(bSpan).StartLinePosition.Line;
+            int firstLine = a.SyntaxTree.GetLineSpan(a.Span).StartLinePosition.Line;
+            int secondLine = a.SyntaxTree.GetLineSpan(b.Span).StartLinePosition.Line;
             return secondLine - firstLine;
         }
     }

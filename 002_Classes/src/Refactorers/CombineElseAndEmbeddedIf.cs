@@ -28,12 +28,12 @@ namespace CoBrAs.Refactorers
         {
             IEnumerable<(TextSpan, EHighlight)> origHLs = GetHighlights(elseClause);
 
-            List<(TextSpan, EHighlight)> coooHLs = [];
+            List<(TextSpan, EHighlight)> newHLs = [];
 
             ElseClauseSyntax pairedElse = (ElseClauseSyntax)annotatedRefactoredRoot.GetAnnotatedNodes(elseTurnedElseIfAnnotationHA).First();
-            coooHLs.Add((pairedElse.ElseKeyword.Span, EHighlight.pairedA));
-            coooHLs.Add((pairedElse.Statement.Span, EHighlight.pairedB));
-            return (origHLs, coooHLs);
+            newHLs.Add((pairedElse.ElseKeyword.Span, EHighlight.pairedA));
+            newHLs.Add((pairedElse.Statement.Span, EHighlight.pairedB));
+            return (origHLs, newHLs);
         }
 
         public SyntaxNode GetRefactoredRoot(ElseClauseSyntax elseClause)

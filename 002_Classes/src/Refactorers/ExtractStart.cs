@@ -126,32 +126,32 @@ namespace CoBrAs.Refactorers
         {
             List<(TextSpan, EHighlight)> highlights = [];
             
-            EHighlight thingy = EHighlight.pairedB;
+            EHighlight pairedHighlight = EHighlight.pairedB;
 
             IfStatementSyntax currentIf = ifStatement;
             while (currentIf != null)
             {
-                (ExpressionSyntax firstLazialyEvalutedAndedExpression,ExpressionSyntax rest)=GetFirstLazilyEvaluatedAndedExpressionAndRightBrother(currentIf.Condition);
-                highlights.Add((firstLazialyEvalutedAndedExpression.Span, EHighlight.pairedA));
+                (ExpressionSyntax firstLazilyEvaluatedAndedExpression,ExpressionSyntax rest)=GetFirstLazilyEvaluatedAndedExpressionAndRightBrother(currentIf.Condition);
+                highlights.Add((firstLazilyEvaluatedAndedExpression.Span, EHighlight.pairedA));
 
 
                 if (rest != null)
                 {
-                    SyntaxNode maybeOp = firstLazialyEvalutedAndedExpression;
+                    SyntaxNode maybeOp = firstLazilyEvaluatedAndedExpression;
                     while (!maybeOp.IsKind(SyntaxKind.LogicalAndExpression))
                     {
                         maybeOp = maybeOp.Parent;
                     }
-                    highlights.Add((new TextSpan(rest.Span.Start, currentIf.CloseParenToken.SpanStart - rest.Span.Start), thingy));
-                    var bob = (BinaryExpressionSyntax)maybeOp;
-                    highlights.Add((bob.OperatorToken.Span,EHighlight.deleted));
+                    highlights.Add((new TextSpan(rest.Span.Start, currentIf.CloseParenToken.SpanStart - rest.Span.Start), pairedHighlight));
+                    var andExpression = (BinaryExpressionSyntax)maybeOp;
+                    highlights.Add((andExpression.OperatorToken.Span,EHighlight.deleted));
                 }
                 else
                 {
                     highlights.Add((currentIf.IfKeyword.Span, EHighlight.deleted));
                 }
                 
-                thingy = Helpers.GetIncrementedPairedHighlight (thingy);
+                pairedHighlight = Helpers.GetIncrementedPairedHighlight (pairedHighlight);
                 currentIf = Helpers.GetElseIfOfIf(currentIf);
             }
             return highlights;
@@ -160,29 +160,29 @@ namespace CoBrAs.Refactorers
         public (IEnumerable<(TextSpan, EHighlight)>, IEnumerable<(TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot)
         {
             IEnumerable<(TextSpan, EHighlight)> origHLs = GetHighlights(ifStatement);
-            List<(TextSpan, EHighlight)> coooHLs = [];
+            List<(TextSpan, EHighlight)> newHLs = [];
 
-            EHighlight laetest = EHighlight.pairedB;
+            EHighlight pairedHighlight = EHighlight.pairedB;
 
             IfStatementSyntax extractedIf = (IfStatementSyntax)annotatedRefactoredRoot.GetAnnotatedNodes(extractedIfHA).First ();
 
-            coooHLs.Add((extractedIf.Condition.Span, EHighlight.pairedA));
-            coooHLs.Add((extractedIf.IfKeyword.Span, EHighlight.added));
-            coooHLs.Add((extractedIf.OpenParenToken.Span, EHighlight.added));
-            coooHLs.Add((extractedIf.CloseParenToken.Span, EHighlight.added));
+            newHLs.Add((extractedIf.Condition.Span, EHighlight.pairedA));
+            newHLs.Add((extractedIf.IfKeyword.Span, EHighlight.added));
+            newHLs.Add((extractedIf.OpenParenToken.Span, EHighlight.added));
+            newHLs.Add((extractedIf.CloseParenToken.Span, EHighlight.added));
 
 
             BlockSyntax extractedBlock = (BlockSyntax)extractedIf.Statement;
-            coooHLs.Add((extractedBlock.OpenBraceToken.Span, EHighlight.added));
-            coooHLs.Add((extractedBlock.CloseBraceToken.Span, EHighlight.added));
+            newHLs.Add((extractedBlock.OpenBraceToken.Span, EHighlight.added));
+            newHLs.Add((extractedBlock.CloseBraceToken.Span, EHighlight.added));
 
             foreach (SyntaxNode shorterIfNode in annotatedRefactoredRoot.GetAnnotatedNodes(shorterIfAfterExtractionHA))
             {
-                coooHLs.Add((shorterIfNode.Span, laetest));
-                laetest = Helpers.GetIncrementedPairedHighlight(laetest);
+                newHLs.Add((shorterIfNode.Span, pairedHighlight));
+                pairedHighlight = Helpers.GetIncrementedPairedHighlight(pairedHighlight);
             }
 
-            return (origHLs, coooHLs);
+            return (origHLs, newHLs);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CoBrAs.Refactorers
         static readonly SyntaxAnnotation followingHA = new SyntaxAnnotation();
         static readonly SyntaxAnnotation necessaryUglyBlockHA = new SyntaxAnnotation();
 
-        private bool IsADirectChildOfMethodLikeThatReturnsNull(IfStatementSyntax ifStatement)
+        private bool IsADirectChildOfMethodLikeThatReturnsVoid(IfStatementSyntax ifStatement)
         {
             var block = ifStatement.Parent;
             if (block == null || !block.IsKind(SyntaxKind.Block))
@@ -54,7 +54,7 @@ namespace CoBrAs.Refactorers
         public ERefactoringRecommendation GetRecommendation(IfStatementSyntax ifStatement)
         {
             if (ifStatement.Else != null ||
-                !IsADirectChildOfMethodLikeThatReturnsNull(ifStatement) ||
+                !IsADirectChildOfMethodLikeThatReturnsVoid(ifStatement) ||
                 !ifStatement.Statement.IsKind(SyntaxKind.Block))
                 return ERefactoringRecommendation.Impossible;
 
@@ -193,7 +193,7 @@ namespace CoBrAs.Refactorers
             newBody = newBody.WithAdditionalAnnotations(bodyHA);
 
             IfStatementSyntax inverted = ifStatement
-                .WithCondition((ExpressionSyntax)Helpers.WrapInParenthesesAndNegation(ifStatement.Condition).WithAdditionalAnnotations(
+                .WithCondition(Helpers.WrapInParenthesesAndNegation(ifStatement.Condition).WithAdditionalAnnotations(
                     conditionHA, Helpers.PossiblySimplifiableConditionAfterRefactorAnnotation))
                 .WithStatement(newBody);
 
@@ -212,15 +212,13 @@ namespace CoBrAs.Refactorers
             // Remove block after if to avoid ugly code
             if (Helpers.ContainsDuplicitVariableDeclarationsSimplifiedSemanticCheck(replacedIfStatement.SyntaxTree))
             {
-                SyntaxNode cont = removedFollowingStatements;
                 var currIf = removedFollowingStatements.GetCurrentNode(ifStatement);
-                var newBody2 = new List<StatementSyntax>()
+                var invertedIfAndOriginalBlock = new List<StatementSyntax>()
                 {
                     inverted,
                     originalBody.WithAdditionalAnnotations(followingHA, necessaryUglyBlockHA)
                 };
-                var tmp = cont.ReplaceNode(currIf, newBody2);
-                return tmp.NormalizeWhitespace("    ", "\r\n");
+                return removedFollowingStatements.ReplaceNode(currIf, invertedIfAndOriginalBlock).NormalizeWhitespace("    ", "\r\n");
             }
             return replacedIfStatement.NormalizeWhitespace("    ", "\r\n");
         }

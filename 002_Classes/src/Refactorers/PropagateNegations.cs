@@ -2,6 +2,8 @@ namespace CoBrAs.Refactorers {
     using Microsoft.CodeAnalysis;
     using Microsoft.CodeAnalysis.CSharp;
     using Microsoft.CodeAnalysis.CSharp.Syntax;
+    using Microsoft.CodeAnalysis.Text;
+    using System.Collections.Generic;
     using System.Linq;
 
     public class PropagateNegations : IRefactorer<IfStatementSyntax> {
@@ -41,8 +43,8 @@ namespace CoBrAs.Refactorers {
             return ERefactoringRecommendation.Impossible;
         }
 
-        public System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement) {
-            System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> list = new System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>() {
+        public IEnumerable<(TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement) {
+            List<(TextSpan, EHighlight)> list = new List<(TextSpan, EHighlight)>() {
                 (ifStatement.Condition.Span, EHighlight.lightBackground)
             };
 
@@ -50,7 +52,7 @@ namespace CoBrAs.Refactorers {
             SyntaxNode annotatedCondition = new PropagableNegationAnnotator().Visit(condition);
 
             foreach (var t in annotatedCondition.GetAnnotatedNodesAndTokens(propagableNegationAnnotation)) {
-                list.Add((new Microsoft.CodeAnalysis.Text.TextSpan(ifStatement.Condition.SpanStart + t.Span.Start, t.Span.Length), EHighlight.pairedA));
+                list.Add((new TextSpan(ifStatement.Condition.SpanStart + t.Span.Start, t.Span.Length), EHighlight.pairedA));
             }
             return list;
         }
@@ -66,9 +68,9 @@ namespace CoBrAs.Refactorers {
             return ifStatement.SyntaxTree.GetRoot().ReplaceNode(ifStatement, newIfStatement).NormalizeWhitespace();
         }
 
-        public (System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>, System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot) {
+        public (IEnumerable<(TextSpan, EHighlight)>, IEnumerable<(TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot) {
             var pastHighlights = GetHighlights(ifStatement);
-            System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> postHighlights = new System.Collections.Generic.List<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>() {
+            List<(TextSpan, EHighlight)> postHighlights = new List<(TextSpan, EHighlight)>() {
                 (annotatedRefactoredRoot.GetAnnotatedNodes(simplifiedConditionHA).First().Span, EHighlight.lightBackground)
             };
             return (pastHighlights, postHighlights);

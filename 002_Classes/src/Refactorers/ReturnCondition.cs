@@ -45,7 +45,7 @@ namespace CoBrAs.Refactorers {
             }
         }
 
-        public System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement) {
+        public IEnumerable<(TextSpan, EHighlight)> GetHighlights(IfStatementSyntax ifStatement) {
             List<(TextSpan, EHighlight)> list = new List<(TextSpan, EHighlight)>() {
                 (ifStatement.Condition.Span, EHighlight.pairedA)
             };
@@ -58,7 +58,7 @@ namespace CoBrAs.Refactorers {
             return list;
         }
 
-        public (System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>, System.Collections.Generic.IEnumerable<(Microsoft.CodeAnalysis.Text.TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot) {
+        public (IEnumerable<(TextSpan, EHighlight)>, IEnumerable<(TextSpan, EHighlight)>) GetPairedHighlights(IfStatementSyntax ifStatement, SyntaxNode annotatedRefactoredRoot) {
             var pastHighlights = GetHighlights(ifStatement);
 
             List<(TextSpan, EHighlight)> postHighlights = new List<(TextSpan, EHighlight)>() {

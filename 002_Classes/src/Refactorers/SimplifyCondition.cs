@@ -471,15 +471,15 @@ namespace CoBrAs.Refactorers
 
             List<(TextSpan, EHighlight)> result2 = new();
 
-            IfStatementSyntax ifIfStatement = ifStatement
+            IfStatementSyntax normalizedIfStatement = ifStatement
                 .SyntaxTree.GetRoot()
                     .TrackNodes(ifStatement)
                         .NormalizeWhitespace("    ", "\r\n")
                             .GetCurrentNode(ifStatement);
 
-            foreach (var highlight in GetHighlights(ifIfStatement))
+            foreach (var highlight in GetHighlights(normalizedIfStatement))
             {
-                if ((highlight.Item1.End < ifIfStatement.SpanStart))
+                if ((highlight.Item1.End < normalizedIfStatement.SpanStart))
                 {
                     result2.Add(highlight);
                     continue;
