@@ -142,7 +142,7 @@ namespace CoBrAsExtension.Binding
             (new CombineElseAndEmbeddedIf(), "Combine else and embedded if"),
         };
 
-        private BranchingStatementViewModel BSVMBranchingStatementSummary<T>(BranchingStatementSummary<T> summary, IEnumerable<(IRefactorer<T> refactorer, string name)> namedRefactorers) where T : SyntaxNode
+        private BranchingStatementViewModel ViewifyBranchingStatementSummary<T>(BranchingStatementSummary<T> summary, IEnumerable<(IRefactorer<T> refactorer, string name)> namedRefactorers) where T : SyntaxNode
         {
             BranchingStatementViewModel ifViewModel = new BranchingStatementViewModel(summary.ToStringNonrecursive(), () => MoveToTextActionableOffstet(currentEnvDTEDocument, summary.textActionableOffset));
 
@@ -225,7 +225,7 @@ namespace CoBrAsExtension.Binding
 
         private void ViewifyIfSummaryRecursive(System.Collections.ObjectModel.ObservableCollection<BranchingStatementViewModel> isIn, IfSummary ifSummary)
         {
-            var ifViewModel = BSVMBranchingStatementSummary(ifSummary, namedIfRefactorers);
+            var ifViewModel = ViewifyBranchingStatementSummary(ifSummary, namedIfRefactorers);
 
             isIn.Add(ifViewModel);
 
@@ -241,7 +241,7 @@ namespace CoBrAsExtension.Binding
             else if (ifSummary.onlyElse != null)
             {
                 var elseSummary = ifSummary.onlyElse;
-                var elseViewModel = BSVMBranchingStatementSummary(elseSummary, namedElseRefactorers);
+                var elseViewModel = ViewifyBranchingStatementSummary(elseSummary, namedElseRefactorers);
                 isIn.Add(elseViewModel);
 
                 foreach (var nifSummary in elseSummary.nestedIfSummaries)

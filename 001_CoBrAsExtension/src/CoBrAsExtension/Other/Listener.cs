@@ -23,10 +23,10 @@ namespace CoBrAsExtension.Other
 
         public bool listen = true;
 
-        public Listener(RoslynFinderChecker semanticsFinderChecker, MainViewModelUpdater bindingTreeificator)
+        public Listener(RoslynFinderChecker semanticsFinderChecker, MainViewModelUpdater mainViewModelUpdater)
         {
             this.semanticsFinderChecker = semanticsFinderChecker;
-            this.mainViewModelUpdater = bindingTreeificator;
+            this.mainViewModelUpdater = mainViewModelUpdater;
         }
 
         private bool IsTemporaryDocument(DocumentView documentView)
@@ -79,7 +79,7 @@ namespace CoBrAsExtension.Other
         public async Task ListenForCaretChangesAsync()
         {
             WindowFrame? windowFrame = await VS.Windows.GetCurrentWindowAsync();
-            while (windowFrame is null) return;
+            if (windowFrame is null) return;
 
             DocumentView? documentView = await windowFrame.GetDocumentViewAsync();
             if (documentView == null) return;

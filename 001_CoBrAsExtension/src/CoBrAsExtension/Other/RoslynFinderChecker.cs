@@ -22,13 +22,13 @@ namespace CoBrAsExtension.Other
     {
         CancellationTokenSource c_src = new CancellationTokenSource();
 
-        private readonly MainViewModelUpdater bindingTreeifycator;
+        private readonly MainViewModelUpdater mainViewModelUpdater;
         private SyntaxTree? syntaxTree;
         private DocumentId? documentId;
 
-        public RoslynFinderChecker(MainViewModelUpdater bindingTreeifycator)
+        public RoslynFinderChecker(MainViewModelUpdater mainViewModelUpdater)
         {
-            this.bindingTreeifycator = bindingTreeifycator;
+            this.mainViewModelUpdater = mainViewModelUpdater;
         }
 
         public async Task GetSyntaxTreeAndTreeifyIfNoErrorsAsync()
@@ -42,7 +42,7 @@ namespace CoBrAsExtension.Other
             if (await CheckDiagnosticsAndFindTreeAsync(c) && !c.IsCancellationRequested)
                 UpdateTreeView();
             else if (!c.IsCancellationRequested)
-                bindingTreeifycator.InvalidateWithReasonAndClearPreview("Semantic analysis didn't complete without errors.");
+                mainViewModelUpdater.InvalidateWithReasonAndClearPreview("Semantic analysis didn't complete without errors.");
         }
 
         private async Task<bool> CheckDiagnosticsAndFindTreeAsync(CancellationToken c)
@@ -83,17 +83,15 @@ namespace CoBrAsExtension.Other
 
             DocumentView documentView = VS.Documents.GetActiveDocumentViewAsync().Result;
             EnvDTE.Document? activeDocument = (Package.GetGlobalService(typeof(DTE)) as DTE2)!.ActiveDocument;
-            var pos = GetCurrentCaretPosition();
-            int position_cursor = pos.Item1;
-            int position_end_of_line = pos.Item2;
+            var (roslynCaretPosition, dteCaretPosition) = GetCurrentCaretPosition();
 
-            bindingTreeifycator.UpdateTreeView(
+            mainViewModelUpdater.UpdateTreeView(
                 syntaxTree!,
                 documentView,
                 documentId!,
                 activeDocument!,
-                position_cursor,
-                position_end_of_line);
+                roslynCaretPosition,
+                dteCaretPosition);
         }
 
         public (int, int) GetCurrentCaretPosition()
